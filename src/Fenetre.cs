@@ -18,7 +18,7 @@ namespace CylaDex.Appels
     /// </summary>
     internal class Fenetre : Form
     {
-        static readonly string DOSSIER_LOCAL = Path.Combine(
+        internal static readonly string DOSSIER_LOCAL = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "CylaDex", "Appels");
         static readonly string FICHIER_FENETRE = Path.Combine(DOSSIER_LOCAL, "fenetre.txt");
