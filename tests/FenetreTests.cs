@@ -154,9 +154,9 @@ namespace CylaDex.Appels.Tests
                 serveur.Version = Programme.VERSION;
                 Assert.Null(MiseAJour.VerifierEnFond(serveur.Adresse, null, 5000));
             }
-            long avant = File.Exists(JOURNAL) ? new FileInfo(JOURNAL).Length : 0;
+            int avant = File.Exists(JOURNAL) ? File.ReadAllLines(JOURNAL).Length : 0;
             Assert.Null(MiseAJour.VerifierEnFond(new Uri("http://127.0.0.1:" + Serveur.PortLibre() + "/"), null, 5000));
-            Assert.Contains("Contrôle de mise à jour impossible", File.ReadAllText(JOURNAL).Substring((int)avant));
+            Assert.Contains(File.ReadAllLines(JOURNAL).Skip(avant), l => l.Contains("Contrôle de mise à jour impossible"));
         }
 
         [Fact]
