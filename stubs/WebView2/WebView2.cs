@@ -252,6 +252,7 @@ namespace Microsoft.Web.WebView2.WinForms
         public WebView2()
         {
             Controls.Add(page);
+            Montrer("", null);
             page.LinkClicked += delegate(object s, LinkLabelLinkClickedEventArgs e)
             {
                 var lien = (Tuple<string, bool>)e.Link.LinkData;
@@ -291,7 +292,9 @@ namespace Microsoft.Web.WebView2.WinForms
                 liens.Add(new LinkLabel.Link(texte.Length, libelle.Length, Tuple.Create(cible.AbsoluteUri, nouvelleFenetre)));
                 texte.Append(libelle);
             }
-            page.Text = texte.ToString();
+            // Sous Mono, un LinkLabel au texte vide lève une exception au moindre passage de la
+            // souris, ce qui ferme l'application : la page vide y reste une espace.
+            page.Text = texte.Length > 0 ? texte.ToString() : " ";
             page.Links.Clear();
             foreach (LinkLabel.Link lien in liens) page.Links.Add(lien);
         }
