@@ -137,7 +137,7 @@ namespace CylaDex.Appels.Tests
                         Sur(f, () => Appeler(f, "ControlerMiseAJour"));
                         Attendre(() => ecrit.ToString().Contains("toast(\"Mise à jour du client (v9.9.0) prête"));
                         Sur(f, () => Appeler(f, "ControlerMiseAJour"));
-                        Attendre(() => serveur.Demandes.Count(d => d.StartsWith("/client/version.txt CylaDexBureau/")) == 2);
+                        Attendre(delegate { lock (serveur.Demandes) return serveur.Demandes.Count(d => d.StartsWith("/client/version.txt CylaDexBureau/")) == 2; });
                         Thread.Sleep(500);
                     });
                     Assert.Single(ecrit.ToString().Split('\n'), l => l.Contains("toast("));
