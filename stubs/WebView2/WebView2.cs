@@ -247,17 +247,11 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        readonly LinkLabel page = new LinkLabel { Dock = DockStyle.Fill, BackColor = Color.White, ForeColor = Color.Black };
+        LinkLabel page;
 
         public WebView2()
         {
-            Controls.Add(page);
             Montrer("", null);
-            page.LinkClicked += delegate(object s, LinkLabelLinkClickedEventArgs e)
-            {
-                var lien = (Tuple<string, bool>)e.Link.LinkData;
-                CoreWebView2.Cliquer(lien.Item1, lien.Item2);
-            };
         }
 
         /// <summary>Null jusqu'à la fin d'EnsureCoreWebView2Async.</summary>
@@ -292,11 +286,20 @@ namespace Microsoft.Web.WebView2.WinForms
                 liens.Add(new LinkLabel.Link(texte.Length, libelle.Length, Tuple.Create(cible.AbsoluteUri, nouvelleFenetre)));
                 texte.Append(libelle);
             }
-            // Sous Mono, un LinkLabel au texte vide lève une exception au moindre passage de la
-            // souris, ce qui ferme l'application : la page vide y reste une espace.
-            page.Text = texte.Length > 0 ? texte.ToString() : " ";
+            // Sous Mono, un LinkLabel lève une exception, qui ferme l'application, au passage de la
+            // souris quand son texte est vide, et à la perte du focus quand ses liens ont changé :
+            // chaque page a donc le sien, et la page vide y est une espace.
+            LinkLabel ancienne = page;
+            page = new LinkLabel { Dock = DockStyle.Fill, BackColor = Color.White, ForeColor = Color.Black, Text = texte.Length > 0 ? texte.ToString() : " " };
             page.Links.Clear();
             foreach (LinkLabel.Link lien in liens) page.Links.Add(lien);
+            page.LinkClicked += delegate(object s, LinkLabelLinkClickedEventArgs e)
+            {
+                var lien = (Tuple<string, bool>)e.Link.LinkData;
+                CoreWebView2.Cliquer(lien.Item1, lien.Item2);
+            };
+            Controls.Add(page);
+            if (ancienne != null) ancienne.Dispose();
         }
 
         static string Texte(string html)
