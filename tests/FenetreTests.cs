@@ -72,11 +72,11 @@ namespace CylaDex.Appels.Tests
         [Fact]
         public void SeulLeServeurObtientSesPermissions()
         {
-            var f = new Fenetre(new Reglages(new Uri("http://127.0.0.1:8080/"), false, false));
+            Fenetre f = Nouvelle(new Uri("http://127.0.0.1:8080/"));
             Assert.Equal(CoreWebView2PermissionState.Allow, Permission(f, "http://127.0.0.1:8080/appels", CoreWebView2PermissionKind.Notifications));
             Assert.Equal(CoreWebView2PermissionState.Deny, Permission(f, "http://127.0.0.1:8080/", CoreWebView2PermissionKind.Camera));
             Assert.Equal(CoreWebView2PermissionState.Deny, Permission(f, "http://127.0.0.1:8081/", CoreWebView2PermissionKind.Notifications));
-            f.Dispose();
+            PORTEUR.Invoke(new Action(f.Dispose));
         }
 
         [Fact]
@@ -117,8 +117,9 @@ namespace CylaDex.Appels.Tests
                 }));
                 Assert.Equal(new[] { "about:blank" }, adresses);
                 Assert.Equal("100,120,1000,700,0", File.ReadAllText(Path.Combine(Fenetre.DOSSIER_LOCAL, "fenetre.txt")));
-                using (var suivante = new Fenetre(new Reglages(serveur.Adresse, false, false)))
-                    Assert.Equal(new Rectangle(100, 120, 1000, 700), suivante.Bounds);
+                Fenetre suivante = Nouvelle(serveur.Adresse);
+                Assert.Equal(new Rectangle(100, 120, 1000, 700), suivante.Bounds);
+                PORTEUR.Invoke(new Action(suivante.Dispose));
             }
         }
 
@@ -194,12 +195,8 @@ namespace CylaDex.Appels.Tests
         // Ouvre la fenêtre, attend la page au titre donné, fait l'essai puis ferme la fenêtre, même en échec.
         static void Avec(Uri serveur, Action<Fenetre> essai, string titre = "Accueil")
         {
-            var f = (Fenetre)PORTEUR.Invoke(new Func<Fenetre>(delegate
-            {
-                var nouvelle = new Fenetre(new Reglages(serveur, false, false));
-                nouvelle.Show();
-                return nouvelle;
-            }));
+            Fenetre f = Nouvelle(serveur);
+            PORTEUR.Invoke(new Action(f.Show));
             try
             {
                 Attendre(() => Sur(f, () => f.Text) == titre + " - v" + Programme.VERSION);
@@ -210,6 +207,12 @@ namespace CylaDex.Appels.Tests
                 f.BeginInvoke(new Action(f.Close));
                 Attendre(() => f.IsDisposed);
             }
+        }
+
+        // Les contrôles se créent sur le fil de l'interface, comme dans Programme.Main.
+        static Fenetre Nouvelle(Uri serveur)
+        {
+            return (Fenetre)PORTEUR.Invoke(new Func<Fenetre>(() => new Fenetre(new Reglages(serveur, false, false))));
         }
 
         static T Sur<T>(Fenetre f, Func<T> action)
