@@ -178,17 +178,24 @@ namespace CylaDex.Appels.Tests
         static Control Porteur()
         {
             Control porteur = null;
+            Exception echec = null;
             var pret = new ManualResetEventSlim();
             var fil = new Thread(delegate()
             {
-                porteur = new Control();
-                porteur.CreateControl();
+                // Une exception ici finirait le fil sans bruit, et les essais attendraient sans fin.
+                try
+                {
+                    porteur = new Control();
+                    porteur.CreateControl();
+                }
+                catch (Exception ex) { echec = ex; }
                 pret.Set();
-                Application.Run();
+                if (echec == null) Application.Run();
             }) { IsBackground = true };
             fil.SetApartmentState(ApartmentState.STA);
             fil.Start();
             pret.Wait();
+            if (echec != null) throw new InvalidOperationException("Le fil d'interface des essais n'a pas démarré.", echec);
             return porteur;
         }
 
