@@ -238,9 +238,10 @@ namespace CylaDex.Appels
                 BeginInvoke(new Action(Close));
                 return;
             }
-            // Clearing the flag here restores normal closing with the unsaved-input check, update
-            // announcements and taskbar flashing.
-            if (e.IsSuccess) { enPanne = false; return; }
+            // Only a page of the server clears the flag, restoring normal closing with the
+            // unsaved-input check, update announcements and taskbar flashing. The error page from
+            // NavigateToString also loads successfully, and leaves it set.
+            if (e.IsSuccess) { if (EstDuServeur(vue.CoreWebView2.Source)) enPanne = false; return; }
             // Navigation annulée (envoyée dehors, par exemple) : rien à signaler.
             if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
             AfficherPanne(e.WebErrorStatus.ToString());

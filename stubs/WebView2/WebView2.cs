@@ -137,6 +137,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public CoreWebView2Settings Settings { get; private set; }
         public string DocumentTitle { get; private set; }
+        public string Source { get { return adresse; } }
 
         public event EventHandler<object> DocumentTitleChanged;
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
