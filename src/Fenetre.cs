@@ -255,18 +255,18 @@ namespace CylaDex.Appels
 "<style>body{margin:0;height:100vh;display:flex;align-items:center;justify-content:center;background:#1b2228;color:#fff;font:15px 'Segoe UI',sans-serif}" +
 ".c{max-width:520px;padding:28px 32px;background:#fff;color:#1b2228;border-bottom:4px solid #dafe0a}h1{font-size:19px;margin:0 0 12px}" +
 "p{margin:8px 0;line-height:1.45}code{background:#eef0f2;padding:1px 5px}.g{color:#5b6670;font-size:13px}</style></head><body>" +
-"<div class='c'><h1>Le serveur ne répond pas</h1><p>Adresse : <code>" + WebUtility(reglages.Serveur.AbsoluteUri) + "</code></p>" +
+"<div class='c'><h1>Le serveur ne répond pas</h1><p>Adresse : <code>" + EchapperHtml(reglages.Serveur.AbsoluteUri) + "</code></p>" +
 "<p>Nouvel essai automatique dans " + (DELAI_NOUVEL_ESSAI_MS / 1000) + " secondes. Si ça dure, vérifiez que le serveur est allumé et que ce poste est sur le réseau de l'entreprise.</p>" +
-"<p class='g'>Détail : " + WebUtility(cause) + "</p></div></body></html>";
+"<p class='g'>Détail : " + EchapperHtml(cause) + "</p></div></body></html>";
             vue.CoreWebView2.NavigateToString(html);
             // Stop then Start resets the countdown, so a new failure waits a full interval again.
             nouvelEssai.Stop();
             nouvelEssai.Start();
         }
 
-        static string WebUtility(string s)
+        static string EchapperHtml(string s)
         {
-            return System.Net.WebUtility.HtmlEncode(s ?? "");
+            return WebUtility.HtmlEncode(s ?? "");
         }
 
         /// <summary>Notifications, lecture du presse-papiers, téléchargements multiples et lecture
