@@ -102,14 +102,14 @@ namespace CylaDex.Appels
                 // sûre pour la session, afin que les fonctions réservées aux contextes
                 // sécurisés restent disponibles.
                 options.Append(" --unsafely-treat-insecure-origin-as-secure=" + reglages.Origine);
-            var environnement = new CoreWebView2EnvironmentOptions(options.ToString());
+            var optionsEnvironnement = new CoreWebView2EnvironmentOptions(options.ToString());
 
             try
             {
                 // The user data folder is per user under LocalApplicationData, so WebView2
                 // profiles, including saved passwords and autofill, are not shared between
                 // accounts.
-                CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, dossierCache, environnement);
+                CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, dossierCache, optionsEnvironnement);
                 await vue.EnsureCoreWebView2Async(env);
             }
             catch (WebView2RuntimeNotFoundException)
